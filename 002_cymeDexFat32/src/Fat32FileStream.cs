@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using evlaTix.DVBLib.Common;
+using pHM.DVBLib.Common;
 
 namespace cymeDex.Fat32
 {
@@ -96,14 +96,14 @@ namespace cymeDex.Fat32
                                     this.fat32FileInfo.FullName,
                                     this.offset),
                             "Fat32FileStream",
-                            LogLevels.INFO);
+                            LogLevels.Info);
                 }
                 catch (Exception er)
                 {
                     Logger.AddLogItem(
                         "Unable to get file extents to find video",
                         "Fat32FileStream",
-                        LogLevels.INFO,
+                        LogLevels.Info,
                         er);
                 }
 

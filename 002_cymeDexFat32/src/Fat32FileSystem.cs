@@ -1,5 +1,5 @@
 using ExPVR.Config;
-using evlaTix.DVBLib.Common;
+using pHM.DVBLib.Common;
 using cymeDex.RawDisk;
 using System;
 using System.Collections.Generic;
