@@ -351,9 +351,10 @@ namespace cymeDex.Fat32
             string dirName = dirHierarchy;
 
             // Destination folders are created while resolving, before any file is copied, so even
-            // empty source folders appear at the destination.
-            if (!Fat32Directory.Exists(destFs, Path.Combine(dstFilePaths[srcFilePathIndex], dirName)))
-                Fat32Directory.CreateDirectory(destFs, Path.Combine(dstFilePaths[srcFilePathIndex], dirName));
+            // empty source folders appear at the destination. Without a destination file system
+            // they go to the source volume, or to local disk for a local path.
+            if (!Fat32Directory.Exists(destFs ?? sourceFs, Path.Combine(dstFilePaths[srcFilePathIndex], dirName)))
+                Fat32Directory.CreateDirectory(destFs ?? sourceFs, Path.Combine(dstFilePaths[srcFilePathIndex], dirName));
 
             foreach (Fat32FileSystemInfo fsInfo in info.GetFileSystemInfos())
             {

@@ -89,9 +89,7 @@ namespace cymeDex.Fat32
         /// <returns>Array of Fat32DirectoryInfo representing children dir entries</returns>
         public Fat32DirectoryInfo[] GetDirectories(string searchPattern)
         {
-            // This filters by name only, so files that match the pattern are included too, and the
-            // cast below then fails on them.
-            Fat32FileSystemInfo[] infos = FileSystem.getChildEntries(StartClusterId, FullName, false).Values.Where(fsInfo => SouthBridgeUtil.DosFileNameMatch(fsInfo.Name, searchPattern)).ToArray();
+            Fat32FileSystemInfo[] infos = FileSystem.getChildEntries(StartClusterId, FullName, false).Values.Where(fsInfo => (fsInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory && SouthBridgeUtil.DosFileNameMatch(fsInfo.Name, searchPattern)).ToArray();
 
             return Array.ConvertAll(infos, fsInfo => (Fat32DirectoryInfo)fsInfo);
         }

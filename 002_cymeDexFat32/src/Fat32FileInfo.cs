@@ -59,16 +59,13 @@ namespace cymeDex.Fat32
         }
 
         /// <summary>
-        /// Gets the last element of the full path of the current file
+        /// Gets the full path of the folder that holds the current file
         /// </summary>
         public String DirectoryName
         {
             get
             {
-                string[] pathArray = FullName.Split(new char[] { '\\', '/' });
-                // This returns the last path element, which is the file's own name, not its
-                // folder.
-                return pathArray[pathArray.Length - 1];
+                return Path.GetDirectoryName(FullName);
             }
         }
 

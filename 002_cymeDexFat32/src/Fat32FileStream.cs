@@ -641,7 +641,8 @@ namespace cymeDex.Fat32
             // covered by the new length.
             if (this.dataPosition > this.lengthSet)
                 SetLength(this.dataPosition);
-            if (this.clusterChain.Count > 0)
+            // Cluster 0 stands for no cluster, as after truncating to zero, so nothing is written.
+            if (this.clusterChain.Count > 0 && this.clusterChain[(int)this.currentSector] != 0)
                 this.fileSystem.WriteClusters(this.dataBuffer, 0, 1, this.clusterChain[(int)this.currentSector], this.isVideo);
         }
 

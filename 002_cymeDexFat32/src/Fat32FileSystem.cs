@@ -343,7 +343,8 @@ namespace cymeDex.Fat32
             int i = 0;
             foreach (string _entry in entries)
             {
-                // Only the last component is matched as NAME.EXT. Earlier components must match a
+                // Only the last component is matched as NAME.EXT, where a name without an extension
+                // matches with or without the trailing dot. Earlier components must match a
                 // directory by bare name.
                 if (i >= entries.Length - 1)
                 {
@@ -373,7 +374,7 @@ namespace cymeDex.Fat32
                         break;
                     }
 
-                    entry = currEntry.FirstOrDefault(x => x.DIR_Name + "." + x.DIR_Ext == _entry.ToUpper());
+                    entry = currEntry.FirstOrDefault(x => (x.DIR_Name + "." + x.DIR_Ext).TrimEnd('.') == _entry.ToUpper().TrimEnd('.'));
                     if (entry == null)
                     { return null; }
                     entry.VFileStartOffset = 0;
@@ -462,9 +463,11 @@ namespace cymeDex.Fat32
                                     dE = null;
                                     break;
                                 }
-                                // Keep reading sequentially until we find a match
+                                // Keep reading sequentially until we find a match: an entry read
+                                // from disk (first byte set) by its own slot, so a renamed entry
+                                // replaces itself, and a new one by name.
                             }
-                            while (dE.FirstByte != 0x00 && (dE.DIR_Name != entry.DIR_Name.ToUpper() || dE.DIR_Ext != entry.DIR_Ext.ToUpper()));
+                            while (dE.FirstByte != 0x00 && (entry.FirstByte != 0x00 ? stream.Position - 32 != entry.EntryOffset : (dE.DIR_Name != entry.DIR_Name.ToUpper() || dE.DIR_Ext != entry.DIR_Ext.ToUpper())));
                             if (dE == null)
                             {
                                 // We're trying to find an empty spot in the middle of the stream
@@ -950,7 +953,7 @@ namespace cymeDex.Fat32
                         sectorsStoredSoFar += SectorsPerCluster * 47;
                         currFirstSector += SectorsPerCluster * 47;
                     }
-                    bw.Write((uint)(vFileOffsets.Select(new Func<long[], long>((i) => i[0] + i[1])).Last() + ErtfsOffset));
+                    bw.Write(vFileOffsets.Select(new Func<long[], uint>(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u)).Last() + (uint)ErtfsOffset);
                     bw.Write((uint)((long)GetLBA(currCluster + 1, true) + ErtfsOffset));
                     Logger.AddLogItem($"Extent - fileSector {vFileOffsets.Select(new Func<long[], uint>(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u)).Last() + ErtfsOffset}, LBA {(long)GetLBA(currCluster + 1, true) + ErtfsOffset}", "Fat32.DataEdit", LogLevels.Debug, null);
                 }
