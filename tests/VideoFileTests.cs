@@ -44,7 +44,7 @@ namespace ExPVRDiagnostics.Tests
 
                 // Four video clusters from the file's first: the closing pair gives the end
                 // rounded up to whole video clusters, in sectors, and the LBA after the last.
-                long first = (long)fs.GetLBA(info.StartClusterId, true);
+                long first = fs.GetLBA(info.StartClusterId, true);
                 var extents = fs.GetExtents(@"\REC1\VIDEO.TS");
                 Assert.Equal(new[] { 0u, 4u * 3008 }, extents.Select(e => e.FileSector));
                 Assert.Equal(new[] { first, first + 4 * 3008 }, extents.Select(e => (long)e.HardDriveSector));

@@ -9,13 +9,14 @@ namespace ExPVR.Diagnostics
     /// The main entry point for the application.
     /// </summary>
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
       // Visual styles and text rendering defaults must be set before any form or control is
       // created.
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
-      Application.Run(new DiagnosticsForm());
+      // The first argument, when given, is the drive or image to dump.
+      Application.Run(new DiagnosticsForm(args.Length > 0 ? args[0] : null));
     }
   }
 }

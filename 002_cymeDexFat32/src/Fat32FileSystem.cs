@@ -244,7 +244,7 @@ namespace cymeDex.Fat32
                 LockedFiles.Remove(path.ToLower());
         }
 
-        public int GetClusters(byte[] buffer, int index, int length, uint cluster, bool isVideo = false, long videoClusterBeginLBA = 0)
+        public int GetClusters(byte[] buffer, int index, int length, uint cluster, bool isVideo = false, ulong videoClusterBeginLBA = 0)
         {
             lock (readLock)
             {
@@ -280,7 +280,7 @@ namespace cymeDex.Fat32
                     RawDiskStream rds = (RawDiskStream)BaseStream;
                     // FastWrite takes an absolute LBA, so the partition start is added here just
                     // as setPosition adds it on the other path.
-                    rds.FastWrite(buffer, index, (int)(((length * BootSector.BPB_SecPerClus)) * sectorSize * (isVideo ? 47 : 1)), GetLBA(cluster, isVideo) + PartitionStartLBA);
+                    rds.FastWrite(buffer, index, (int)(((length * BootSector.BPB_SecPerClus)) * sectorSize * (isVideo ? 47 : 1)), (ulong)GetLBA(cluster, isVideo) + PartitionStartLBA);
                 }
                 else
                 {
@@ -1041,7 +1041,7 @@ namespace cymeDex.Fat32
         /// Returns the absolute sector for the first cluster
         /// </summary>
         /// <param name="cluster"></param>
-        public ulong GetLBA(uint cluster, bool isVideo = false, long videoClusterBeginLBA = 0)
+        public long GetLBA(uint cluster, bool isVideo = false, ulong videoClusterBeginLBA = 0)
         {
             ulong lba;
             if (isVideo)
@@ -1059,7 +1059,7 @@ namespace cymeDex.Fat32
             {
                 lba = ClusterBeginLBA + ((cluster - 2) * SectorsPerCluster);
             }
-            return lba;
+            return (long)lba;
         }
 
         /// <summary>
@@ -1096,9 +1096,9 @@ namespace cymeDex.Fat32
             BaseStream.Seek((long)((sectorAddress + PartitionStartLBA) * sectorSize) + offset, SeekOrigin.Begin);
         }
 
-        private void setPosition(uint cluster, bool isVideo = false, long videoClusterBeginLBA = 0)
+        private void setPosition(uint cluster, bool isVideo = false, ulong videoClusterBeginLBA = 0)
         {
-            setPosition(GetLBA(cluster, isVideo, videoClusterBeginLBA), 0);
+            setPosition((ulong)GetLBA(cluster, isVideo, videoClusterBeginLBA), 0);
         }
     }
 }
