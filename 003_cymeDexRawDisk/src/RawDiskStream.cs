@@ -15,7 +15,7 @@ namespace cymeDex.RawDisk
 		private MemoryStream ms;
 		private byte[] data;
 		private int SectorSize_;
-		private int CurrentSector;
+		private long CurrentSector;
 		private bool nowrite = false;
 		/// <summary>
 		/// Keyed by sector number; holds a private copy of each changed sector, and reads of a
@@ -117,6 +117,8 @@ namespace cymeDex.RawDisk
 		{
 			if (!nowrite)
 			{
+				// The buffer's own changes are queued first, so the flush saves them too.
+				WriteToSector();
 				Flush();
 				nowrite = true;
 			}
@@ -173,19 +175,19 @@ namespace cymeDex.RawDisk
 					newpos = this.Position+offset;
 					break;
 				case SeekOrigin.End:
-					newpos = this.Length-offset;
+					newpos = this.Length+offset;
 					break;
 				default:
 					newpos = offset;
 					break;
 			}
-			int cursect = (int)(newpos / SectorSize_);
+			long cursect = newpos / SectorSize_;
 			if (cursect != CurrentSector)
 			{
 				// After FastWrite the buffer may be stale, so it is not queued.
 				if (CanWrite&!nowrite)
 					WriteToSector();
-				CurrentSector = (int)(newpos / SectorSize_);
+				CurrentSector = newpos / SectorSize_;
 				ReadFromSector(true);
 			}
 			// Example with 512-byte sectors: position 1300 gives sector 2, offset 276.
@@ -225,21 +227,30 @@ namespace cymeDex.RawDisk
 
 		public override void Close()
 		{
-			if (CanWrite)
+			try
 			{
-				// Queues the current buffer first so its last changes reach the disk.
-				WriteToSector();
-				Flush();
-				int bytesReturned = 0;
-				NativeOverlapped lpOverlapped = new NativeOverlapped();
-				// Asks the system to reread the disk layout after raw writes; failure surfaces as
-				// a Win32Exception.
-				if (!RawDisk.DeviceIoControl(base.SafeFileHandle, RawDisk.EIOControlCode.IOCTL_DISK_UPDATE_PROPERTIES, IntPtr.Zero,0, IntPtr.Zero,0, ref bytesReturned, ref lpOverlapped))
+				if (CanWrite)
 				{
-					throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+					// Queues the current buffer first so its last changes reach the disk; after
+					// FastWrite the buffer is stale and is not queued.
+					if (!nowrite)
+						WriteToSector();
+					Flush();
+					int bytesReturned = 0;
+					NativeOverlapped lpOverlapped = new NativeOverlapped();
+					// Asks the system to reread the disk layout after raw writes; failure surfaces
+					// as a Win32Exception.
+					if (!RawDisk.DeviceIoControl(base.SafeFileHandle, RawDisk.EIOControlCode.IOCTL_DISK_UPDATE_PROPERTIES, IntPtr.Zero,0, IntPtr.Zero,0, ref bytesReturned, ref lpOverlapped))
+					{
+						throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+					}
 				}
 			}
-			base.Close();
+			finally
+			{
+				// The handle is released even when the call above fails.
+				base.Close();
+			}
 		}
 
 		protected override void Dispose(bool disposing)
