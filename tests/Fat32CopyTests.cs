@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using cymeDex.Fat32;
@@ -135,6 +136,38 @@ namespace ExPVRDiagnostics.Tests
                 ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); release.Set(); });
                 copier.Cancel(true);
                 Assert.True(copier.TotalBytesCopied < copier.TotalBytes);
+            }
+        }
+        [Fact]
+        public void Cancel_FromTheProgressHandler_CutsTheFileBack_AndStartsNoFurtherFile()
+        {
+            using (var a = new TestImage(false))
+            using (var b = new TestImage(false))
+            {
+                var src = a.Mount();
+                var data = new byte[12000000];
+                new Random(9).NextBytes(data);
+                TestImage.WriteFile(src, @"\BIG.BIN", data);
+                TestImage.WriteFile(src, @"\TWO.BIN", Two);
+                var dst = b.Mount();
+                Fat32File.Copy(src, dst, @"\BIG.BIN", @"\CUT.BIN", true, (copied, length) => true);
+                var cut = TestImage.ReadFile(b.Mount(), @"\CUT.BIN");
+                Assert.Equal(10780672, cut.Length);
+                Assert.Equal(data.Take(cut.Length), cut);
+
+                var copier = new AsyncFileCopier(src, new List<string> { @"\BIG.BIN", @"\TWO.BIN" }, new List<string> { @"\BIG.BIN", @"\TWO.BIN" }, true, dst);
+                var done = new ManualResetEvent(false);
+                copier.CopyProgress += (s, e) => copier.Cancel(true);
+                copier.CopyComplete += (s, e) => done.Set();
+                copier.StartCopy();
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(1, copier.TotalFilesCopied);
+                Assert.False(Fat32File.Exists(b.Mount(), @"\TWO.BIN"));
+
+                var blocking = new AsyncFileCopier(src, new List<string> { @"\TWO.BIN" }, new List<string> { @"\TWO.BIN" }, true, dst);
+                blocking.StartCopy(true);
+                blocking.Cancel(true);
+                Assert.Equal(Two, TestImage.ReadFile(b.Mount(), @"\TWO.BIN"));
             }
         }
     }

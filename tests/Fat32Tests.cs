@@ -36,6 +36,7 @@ namespace ExPVRDiagnostics.Tests
                 image.Stream.Position = 0;
                 image.Stream.Read(mbr, 0, 512);
                 Assert.Equal(63u, System.BitConverter.ToUInt32(mbr, 0x1BE + 8));
+                Assert.Equal(0x0C, mbr[0x1BE + 4]);
                 Assert.Equal(0xAA55, System.BitConverter.ToUInt16(mbr, 510));
 
                 var fs = image.Mount(63);
@@ -68,6 +69,28 @@ namespace ExPVRDiagnostics.Tests
                 {
                     ConfigLoader.VideoLocOverrides.Remove(ovr);
                 }
+            }
+        }
+        [Fact]
+        public void FullFormat_SizesTheStreamToTheVolume_AndTheLabelEntryKeepsItsLayout()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                using (var stream = new FileStream(path, FileMode.Create))
+                {
+                    var fs = new Fat32Formatter(stream, false, true, true).Format(TestImage.DefaultSize, "SHORT");
+                    Assert.Equal((long)fs.BootSector.BPB_TotSec32 * 512, stream.Length);
+                    var label = new byte[32];
+                    stream.Position = fs.GetLBA(fs.RootDirCluster) * 512;
+                    stream.Read(label, 0, 32);
+                    Assert.Equal("SHORT      ", Encoding.ASCII.GetString(label, 0, 11));
+                    Assert.Equal(8, label[11]);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
     }

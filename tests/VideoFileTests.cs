@@ -61,13 +61,38 @@ namespace ExPVRDiagnostics.Tests
             {
                 var fs = image.Mount();
                 var data = WriteRecording(fs, @"\REC1");
+                Assert.Equal(VideoLength, ((Fat32FileInfo)fs.GetFileSystemInfo(@"\REC1\VIDEO.TS")).Length);
                 using (var range = Fat32File.OpenRead(fs, @"\REC1\VIDEO.TS:1540100:3000000"))
                 {
                     Assert.Equal(3000000 - 1540100, range.Length);
                     var head = new byte[1000];
                     Assert.Equal(1000, range.Read(head, 0, 1000));
                     Assert.Equal(data.Skip(1540100).Take(1000), head);
+                    Assert.Equal(range.Length - 10, range.Seek(-10, SeekOrigin.End));
+                    Assert.Equal(data[3000000 - 10], range.ReadByte());
                 }
+                // The range stays with its own lookup.
+                Assert.Equal(3000000, ((Fat32FileInfo)fs.GetFileSystemInfo(@"\REC1\VIDEO.TS:1540100:3000000")).VFileEndOffset);
+                using (var whole = Fat32File.OpenRead(fs, @"\REC1\VIDEO.TS"))
+                    Assert.Equal(VideoLength, whole.Length);
+            }
+        }
+        [Fact]
+        public void VideoArea_FilledToItsLastRun_LeavesTheFileFatAlone()
+        {
+            using (var image = new TestImage(true, size: 100UL * 1024 * 1024))
+            {
+                var fs = image.Mount();
+                // The file area before the video area holds clusters 2 to 64; this file takes 4 to 64.
+                var fill = new byte[1990000];
+                new Random(4).NextBytes(fill);
+                TestImage.WriteFile(fs, @"\FILL.BIN", fill);
+                // 63 video clusters take the free run down to four, which is then split.
+                var block = new byte[1540096];
+                using (var video = Fat32File.Open(fs, @"\VIDEO.TS", FileMode.Create, true))
+                    for (int i = 0; i < 63; i++)
+                        video.Write(block, 0, block.Length);
+                Assert.Equal(fill, TestImage.ReadFile(image.Mount(), @"\FILL.BIN"));
             }
         }
     }

@@ -327,11 +327,12 @@ namespace cymeDex.Fat32
         public void Cancel(bool join)
         {
             // Copy reads the flag through UpdateProgress, which the stream copy checks after each
-            // block, so the current block finishes first.
+            // block, so the current block finishes first, and starts no further file.
             cancel = true;
-            // The join argument is ignored and the call always waits; after a blocking StartCopy,
-            // thread is null here.
-            thread.Join();
+            // Waits only when asked, and only for a copy thread other than the caller's; a blocking
+            // StartCopy leaves no thread to wait for.
+            if (join && thread != null && thread != Thread.CurrentThread)
+                thread.Join();
         }
 
         #endregion
@@ -383,7 +384,7 @@ namespace cymeDex.Fat32
         /// </summary>
         private void Copy()
         {
-            for (int i = 0; i < sourceFiles.Count; i++)
+            for (int i = 0; i < sourceFiles.Count && !cancel; i++)
             {
                 try
                 {

@@ -189,7 +189,7 @@ namespace cymeDex.Fat32
             Int64 bytesCopied = 0;
 
             // Presizing to the remaining input length lets the destination allocate its space
-            // once. A cancelled copy keeps this full length.
+            // once. A cancelled copy is cut back to what was written.
             outFileStream.SetLength(outFileStream.Position + (inFileStream.Length - inFileStream.Position));
             while ((bytesRead = inFileStream.Read(data, 0, data.Length)) > 0)
             {
@@ -199,7 +199,10 @@ namespace cymeDex.Fat32
                 // The callback gets the running total for this call, not the size of this block;
                 // returning true stops after the current write.
                 if (progressCallback != null && progressCallback((UInt64)(bytesCopied), (UInt64)inFileStream.Length))
+                {
+                    outFileStream.SetLength(outFileStream.Position);
                     break;
+                }
             }
         }
 

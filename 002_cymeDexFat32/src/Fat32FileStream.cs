@@ -50,32 +50,42 @@ namespace cymeDex.Fat32
             else if (!this.fileSystem.RequestLock(this.Path))
                 throw new IOException("File in use");
 
-            switch (mode)
+            try
             {
-                case FileMode.CreateNew:
-                case FileMode.Create:
-                    if (mode == FileMode.CreateNew && Fat32File.Exists(this.fileSystem, path))
-                        throw new IOException(String.Format("Unable to create file {0} because it already exists.", path));
-                    // Both Create and CreateNew write a zero-length entry; Create replaces an
-                    // existing file.
-                    Fat32File.CreateZero(this.fileSystem, path, isVideo, FileAttributes.Archive, 0, null);
-                    if (!Fat32File.Exists(this.fileSystem, path))
-                        throw new FileNotFoundException("File not found", path);
-                    this.fat32FileInfo = new Fat32FileInfo(this.fileSystem, path);
-                    this.fat32FileInfo.Refresh();
-                    break;
-                case FileMode.Open:
-                case FileMode.Truncate:
-                    if (!Fat32File.Exists(this.fileSystem, path))
-                        throw new FileNotFoundException("File not found", path);
-                    this.fat32FileInfo = new Fat32FileInfo(this.fileSystem, path);
-                    this.fat32FileInfo.Refresh();
-                    break;
-                case FileMode.Append:
-                case FileMode.OpenOrCreate:
-                    // Append is rejected here, so the Append branch in InitInternal is reached
-                    // only through the cluster constructor.
-                    throw new NotSupportedException();
+                switch (mode)
+                {
+                    case FileMode.CreateNew:
+                    case FileMode.Create:
+                        if (mode == FileMode.CreateNew && Fat32File.Exists(this.fileSystem, path))
+                            throw new IOException(String.Format("Unable to create file {0} because it already exists.", path));
+                        // Both Create and CreateNew write a zero-length entry; Create replaces an
+                        // existing file.
+                        Fat32File.CreateZero(this.fileSystem, path, isVideo, FileAttributes.Archive, 0, null);
+                        if (!Fat32File.Exists(this.fileSystem, path))
+                            throw new FileNotFoundException("File not found", path);
+                        this.fat32FileInfo = new Fat32FileInfo(this.fileSystem, path);
+                        this.fat32FileInfo.Refresh();
+                        break;
+                    case FileMode.Open:
+                    case FileMode.Truncate:
+                        if (!Fat32File.Exists(this.fileSystem, path))
+                            throw new FileNotFoundException("File not found", path);
+                        this.fat32FileInfo = new Fat32FileInfo(this.fileSystem, path);
+                        this.fat32FileInfo.Refresh();
+                        break;
+                    case FileMode.Append:
+                    case FileMode.OpenOrCreate:
+                        // Append is rejected here, so the Append branch in InitInternal is reached
+                        // only through the cluster constructor.
+                        throw new NotSupportedException();
+                }
+            }
+            catch
+            {
+                // The lock taken above is given back when the file cannot be opened.
+                if (this.access != FileAccess.Read)
+                    this.fileSystem.RemoveLock(this.Path);
+                throw;
             }
 
             // Newly created files have no extents yet, so extent lookup is skipped for Create and
@@ -350,7 +360,7 @@ namespace cymeDex.Fat32
             if (this.clusterChain.Count > 0)
             {
                 int f_index = (int)(this.dataPosition / this.clusterSize);
-                if (this.clusterChain.Count < f_index)
+                if (this.clusterChain.Count <= f_index)
                     throw new EndOfStreamException("Unexpected end of cluster chain");
                 // Write-only streams skip the disk read because the whole cluster will be
                 // overwritten.
@@ -364,8 +374,8 @@ namespace cymeDex.Fat32
                 if (this.dataReadBytes < this.clusterSize)
                     throw new EndOfStreamException("Unexpected end of disk");
                 this.currentSector = (uint)(this.dataPosition / this.clusterSize);
-                // True only when the position index equals the chain count.
-                this.isLastCluster = (this.clusterChain.Count == (this.dataPosition / this.clusterSize));
+                // True when the loaded cluster is the last one in the chain.
+                this.isLastCluster = (this.clusterChain.Count - 1 == (this.dataPosition / this.clusterSize));
             }
             else
             {
@@ -377,15 +387,20 @@ namespace cymeDex.Fat32
 
         public override void Close()
         {
-            if (this.Path != null)
-                this.fileSystem.RemoveLock(this.Path);
-            // The lock is released before the final flush writes the buffered cluster.
+            // The final flush writes the buffered cluster while the lock is still held; only a
+            // writer took the lock, so only a writer releases it.
             if (this.access != FileAccess.Read)
                 Flush();
+            if (this.Path != null && this.access != FileAccess.Read)
+                this.fileSystem.RemoveLock(this.Path);
         }
 
         public override long Seek(long offset, SeekOrigin origin)
         {
+            // A writer's length first grows to cover the data written so far, which the flush on
+            // loading the next cluster would no longer see once the position has moved back.
+            if (this.access != FileAccess.Read && this.dataPosition > this.lengthSet)
+                SetLength(this.dataPosition);
             long position = this.dataPosition;
 
             if (origin == SeekOrigin.Begin)
@@ -397,7 +412,7 @@ namespace cymeDex.Fat32
                 if (this.Length != 0)
                 {
                     //from back
-                    position = this.Length - offset;
+                    position = this.Length + offset + this.virtualStartPosition;
                 }
                 else
                     throw new NotSupportedException("Unable to seek from end; no length known?");
@@ -405,7 +420,7 @@ namespace cymeDex.Fat32
             this.dataPosition = position;
             LoadNextSector();
 
-            return this.dataPosition;
+            return this.Position;
         }
 
         public override int Read(byte[] array, int offset, int count)
@@ -468,6 +483,9 @@ namespace cymeDex.Fat32
         {
             if (this.access == FileAccess.Write)
                 throw new NotSupportedException();
+            // Past the logical length there is no byte, even where the cluster holds more.
+            if (HasLength && this.Position >= this.Length)
+                return -1;
             if (this.dataPositionPos < this.dataReadBytes)
             {
                 this.dataPosition++;
@@ -522,7 +540,7 @@ namespace cymeDex.Fat32
                 {
                     // Extends the FAT from the current cluster so the next load has a cluster to
                     // fill.
-                    this.clusterChain.Add(this.fileSystem.SetNextFat(this.currentSector, this.isVideo).nextCluster);
+                    this.clusterChain.Add(this.fileSystem.SetNextFat(this.clusterChain[(int)this.currentSector], this.isVideo).nextCluster);
                     this.isLastCluster = false;
                     LoadNextSector();
                 }
@@ -554,7 +572,7 @@ namespace cymeDex.Fat32
             {
                 if (this.isLastCluster)
                 {
-                    this.clusterChain.Add(this.fileSystem.SetNextFat(this.currentSector, this.isVideo).nextCluster);
+                    this.clusterChain.Add(this.fileSystem.SetNextFat(this.clusterChain[(int)this.currentSector], this.isVideo).nextCluster);
                     this.isLastCluster = false;
                     LoadNextSector();
                 }
@@ -567,13 +585,13 @@ namespace cymeDex.Fat32
 
         public override void SetLength(long value)
         {
-            // Zero frees the chain and leaves a single zero entry, so the start cluster in the
-            // directory entry becomes zero.
+            // Zero keeps only the first cluster, as the end of the chain, and frees the rest; an
+            // empty chain stays empty.
             if (value == 0)
             {
                 //delete all clusters in chain except the first and set eof
-                this.fileSystem.DeleteClusters(this.clusterChain, true, this.isVideo);
-                this.clusterChain = new List<uint>(new uint[] { 0 });
+                this.fileSystem.DeleteClusters(this.clusterChain, false, this.isVideo);
+                this.clusterChain = this.clusterChain.Take(1).ToList();
                 this.currentCluster = 0;
                 this.currentSector = 0;
             }
@@ -592,6 +610,9 @@ namespace cymeDex.Fat32
             {
                 //trim off as many clusters as required
                 this.fileSystem.DeleteClusters(this.clusterChain.GetRange((int)(value / this.clusterSize), this.clusterChain.Count - (int)(value / this.clusterSize)), false, this.isVideo);
+                // The first cluster of that range is kept as the end of the chain; the freed ones
+                // leave the list too.
+                this.clusterChain.RemoveRange((int)(value / this.clusterSize) + 1, this.clusterChain.Count - (int)(value / this.clusterSize) - 1);
             }
             this.lengthSet = value;
             if (this.clusterChain.Count > 0)
@@ -629,10 +650,11 @@ namespace cymeDex.Fat32
                         OrderBy(y=>y.FileSector).LastOrDefault().HardDriveSector))));
             }
 
+            // The stream closes first, so its final flush still writes to the chain as loaded.
+            Close();
+
             // Removal happens only in the in-memory list; the FAT is not changed here.
             this.clusterChain.RemoveAll(x => deleteClusters.Contains(x));
-
-            Close();
         }
 
         public override void Flush()
@@ -641,8 +663,7 @@ namespace cymeDex.Fat32
             // covered by the new length.
             if (this.dataPosition > this.lengthSet)
                 SetLength(this.dataPosition);
-            // Cluster 0 stands for no cluster, as after truncating to zero, so nothing is written.
-            if (this.clusterChain.Count > 0 && this.clusterChain[(int)this.currentSector] != 0)
+            if (this.clusterChain.Count > 0)
                 this.fileSystem.WriteClusters(this.dataBuffer, 0, 1, this.clusterChain[(int)this.currentSector], this.isVideo);
         }
 

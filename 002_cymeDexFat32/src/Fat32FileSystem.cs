@@ -317,7 +317,14 @@ namespace cymeDex.Fat32
         /// </summary>
         public DirectoryEntry GetDirectoryEntry(string path)
         {
-            if (cacheDictionary.ContainsKey(path.ToUpper())) return cacheDictionary[path.ToUpper()];
+            if (cacheDictionary.ContainsKey(path.ToUpper()))
+            {
+                // A ranged lookup sets its range on this same shared entry, so a plain path
+                // clears it, as the uncached lookup below does.
+                cacheDictionary[path.ToUpper()].VFileStartOffset = 0;
+                cacheDictionary[path.ToUpper()].VFileEndOffset = 0;
+                return cacheDictionary[path.ToUpper()];
+            }
             string[] entries = path.Split(new string[] { @"\", "/" }, StringSplitOptions.RemoveEmptyEntries);
             List<DirectoryEntry> currEntry = GetDirectoryEntries(RootDirCluster);
             DirectoryEntry entry = null;
@@ -638,9 +645,8 @@ namespace cymeDex.Fat32
             result.isBad = false;
             result.isLast = false;
             result.isFree = false;
-            // Only values above 0xFFFFFF8 count as end of chain. 0xFFFFFF8 itself is returned as a
-            // next cluster.
-            if (clus > 0xFFFFFF8)
+            // Values from 0xFFFFFF8 up count as end of chain.
+            if (clus >= 0xFFFFFF8)
                 result.isLast = true;
             else if (clus == 0xFFFFFF7)
                 result.isBad = true;
@@ -757,7 +763,7 @@ namespace cymeDex.Fat32
                                     WriteFat(lastClusterId, new FatEntry { nextCluster = candidate }, true);
                                 }
                                 WriteFat(candidate, new FatEntry { isLast = true }, true);
-                                return new NextFat { IsNewEntry = true, nextCluster = candidate + 1 };
+                                return new NextFat { IsNewEntry = true, nextCluster = candidate };
                             }
                             else if (nextEntry.ReservedByte == 3)
                             {
@@ -766,7 +772,7 @@ namespace cymeDex.Fat32
                                 // marker at candidate + 2.
                                 if (len == 4)
                                 {
-                                    WriteFat(candidate, new FatEntry { isFree = true }, false);
+                                    WriteFat(candidate, new FatEntry { isFree = true }, true);
                                     WriteFat(candidate + 2, entry, true);
                                     WriteFat(entry.nextCluster, new FatEntry { ReservedByte = 2, nextCluster = candidate + 2 }, true);
                                     if (lastClusterId != 0)
@@ -978,7 +984,7 @@ namespace cymeDex.Fat32
             }
             Fat32FileInfo finfo = null;
             // Every match overwrites the previous one, so the last matching file in the listing is
-            // used.
+            // used, with its own offset.
             foreach (Fat32FileInfo item in info.GetFiles())
             {
                 if (item.isExtentFile || item.Extension == ".EXTENTS" || item.Extension == ".ERTFS")
@@ -987,6 +993,10 @@ namespace cymeDex.Fat32
                     if (item.Extension == ".ERTFS")
                     {
                         ertfsOff = -63;
+                    }
+                    else
+                    {
+                        ertfsOff = 0;
                     }
                 }
             }

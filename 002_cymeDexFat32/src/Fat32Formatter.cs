@@ -229,7 +229,7 @@ namespace cymeDex.Fat32
 			tmpboot.boot_sig = 0xAA55;
 			/* Prepare Partition Header and write to disk */
 			_diskWriter.Seek((int)partitionStartSector * 512, SeekOrigin.Begin); //Seek to the start of the partition
-			_diskWriter.Write(new byte[(int)tmpboot.BPB_RsvdSecCnt]);
+			_diskWriter.Write(new byte[(int)tmpboot.BPB_RsvdSecCnt * 512]);
 			var buffer = GetBootSector(tmpboot);
 			// The boot sector is written after the zero fill above, so the fill cannot overwrite
 			// it.
@@ -350,17 +350,17 @@ namespace cymeDex.Fat32
 			if (fullFormat) {
 				Logger.AddLogItem("Formatting Partition with 0s start!", "Fat32Formatter.Format", LogLevels.Additional);
 				
-				// The stream length is set to the drive size minus the reserved and FAT sectors.
-				var lastSector = (long)drivesize - 512u * (tmpboot.BPB_RsvdSecCnt + 2u * tmpboot.BPB_FATSz32);
+				// The stream length is set to the end of the volume, past the partition start.
+				var lastSector = (long)(partitionStartSector * 512UL + drivesize);
 				_diskWriter.BaseStream.SetLength(lastSector);
 			}
 
 			// all filesystems have a root dir available so write that out
 			using (var rootdir = new MemoryStream(64))
 			using (var rootDIRwriter = new BinaryWriter(rootdir)) {
-				// The volume-label entry assumes volLabel is exactly 11 ASCII bytes. Any other
-				// length shifts the attribute byte away from offset 11.
-				rootDIRwriter.Write(System.Text.Encoding.ASCII.GetBytes(volLabel));
+				// The volume-label entry takes exactly 11 ASCII bytes, padded or cut to fit, so the
+				// attribute byte stays at offset 11.
+				rootDIRwriter.Write(System.Text.Encoding.ASCII.GetBytes(volLabel.PadRight(11).Substring(0, 11)));
 				// Attribute 8 is Attribute.VolumeLabel.
 				rootDIRwriter.Write((byte)8);
 				rootDIRwriter.Write(new byte[20]);
@@ -462,7 +462,7 @@ namespace cymeDex.Fat32
 			_diskWriter.Write((byte)0x01); // start head
 			_diskWriter.Write((byte)0x01); // start sector
 			_diskWriter.Write((byte)0); // start cylinder
-			_diskWriter.Write((byte)0x01); // System ID
+			_diskWriter.Write((byte)0x0C); // System ID: FAT32 (LBA)
 			_diskWriter.Write((byte)0xFE); // end head
 			_diskWriter.Write((byte)0xFF); // end sector
 			_diskWriter.Write((byte)0xFF); // end cylinder
