@@ -73,6 +73,7 @@ namespace ExPVR.Diagnostics
       }
       else
       {
+        this._diskStream.Close();
         base.Close();
       }
     }
@@ -123,6 +124,10 @@ namespace ExPVR.Diagnostics
 
     private void Logger_LogUpdated(object sender, EventArgs e)
     {
+      // A call that was already on its way when the form closed finds the text box gone and
+      // shows nothing.
+      if (this.txtLog.IsDisposed)
+        return;
       bool invokeRequired = this.txtLog.InvokeRequired;
       if (invokeRequired)
       {
@@ -222,11 +227,12 @@ namespace ExPVR.Diagnostics
           {
             // The entry file is named "<directory>_<LBA>.ent" and holds the first 32768 bytes read
             // from the directory's start cluster.
-            FileStream entryStream = File.Create(Path.Combine(text, string.Format("{1}_{0}.ent", fat32FileSystem.GetLBA(fat32DirectoryInfo3.StartClusterId, false, 0uL), fat32DirectoryInfo3.Name)));
-            byte[] array2 = new byte[32768];
-            fat32FileSystem.GetClusters(array2, 0, 1, fat32DirectoryInfo3.StartClusterId, false, 0uL);
-            entryStream.Write(array2, 0, 32768);
-            entryStream.Close();
+            using (FileStream entryStream = File.Create(Path.Combine(text, string.Format("{1}_{0}.ent", fat32FileSystem.GetLBA(fat32DirectoryInfo3.StartClusterId, false, 0uL), fat32DirectoryInfo3.Name))))
+            {
+              byte[] array2 = new byte[32768];
+              fat32FileSystem.GetClusters(array2, 0, 1, fat32DirectoryInfo3.StartClusterId, false, 0uL);
+              entryStream.Write(array2, 0, 32768);
+            }
             Directory.CreateDirectory(Path.Combine(text, fat32DirectoryInfo3.Name));
             foreach (Fat32FileInfo fat32FileInfo3 in fat32DirectoryInfo3.GetFiles())
             {
@@ -337,20 +343,37 @@ namespace ExPVR.Diagnostics
       {
         Logger.AddLogItem("An error occured while copying the file FAT.", "DiagnosticsForm", (LogLevels)1, ex7);
       }
-      // The log is saved before zipping so that it goes into the archive. Entries added after this
-      // point are not included.
-      File.WriteAllText(Path.Combine(text, "log.txt"), Logger.GetLogText(true));
-      Logger.AddLogItem("Compressing Archive (this may take some time).", "DiagnosticsForm", (LogLevels)4, null);
-      FastZip fastZip = new FastZip();
-      // Recursion is on and the file filter is empty, so every file and subfolder in the staging
-      // folder goes into the zip.
-      fastZip.CreateZip(this._zipLocation, text, true, "");
-      Directory.Delete(text, true);
+      // The drive or image is not read again, so it is released before the archive is written.
+      this._diskStream.Close();
+      // A failure to write the log or the zip is reported, and the staging folder goes either way.
+      try
+      {
+        // The log is saved before zipping so that it goes into the archive. Entries added after
+        // this point are not included.
+        File.WriteAllText(Path.Combine(text, "log.txt"), Logger.GetLogText(true));
+        Logger.AddLogItem("Compressing Archive (this may take some time).", "DiagnosticsForm", (LogLevels)4, null);
+        FastZip fastZip = new FastZip();
+        // Recursion is on and the file filter is empty, so every file and subfolder in the staging
+        // folder goes into the zip.
+        fastZip.CreateZip(this._zipLocation, text, true, "");
+      }
+      catch (Exception ex8)
+      {
+        Logger.AddLogItem("An error occured while saving the archive.", "DiagnosticsForm", (LogLevels)1, ex8);
+        MessageBox.Show(string.Format("The diagnostics dump could not be saved to '{0}': {1}", this._zipLocation, ex8.Message), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        return;
+      }
+      finally
+      {
+        Directory.Delete(text, true);
+      }
       MessageBox.Show(string.Format("Diagnostics dump saved to '{0}'.", this._zipLocation));
     }
 
     protected override void Dispose(bool disposing)
     {
+      // The log outlives the form, so the form stops listening before its text box goes.
+      Logger.LogUpdated -= (EventHandler)Logger_LogUpdated;
       bool flag = disposing && this.components != null;
       if (flag)
       {
