@@ -390,9 +390,11 @@ namespace cymeDex.Fat32
             // The final flush writes the buffered cluster while the lock is still held; only a
             // writer took the lock, so only a writer releases it.
             if (this.access != FileAccess.Read)
+            {
                 Flush();
-            if (this.Path != null && this.access != FileAccess.Read)
-                this.fileSystem.RemoveLock(this.Path);
+                if (this.Path != null)
+                    this.fileSystem.RemoveLock(this.Path);
+            }
         }
 
         public override long Seek(long offset, SeekOrigin origin)
