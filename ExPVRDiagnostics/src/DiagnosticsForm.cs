@@ -61,15 +61,14 @@ namespace ExPVR.Diagnostics
       SaveFileDialog saveFileDialog = new SaveFileDialog();
       saveFileDialog.Filter = "Zip Archives (*.zip) | *.zip";
       saveFileDialog.Title = "Save diagnostics file";
-      bool flag = saveFileDialog.ShowDialog() == DialogResult.OK;
-      if (flag)
+      if (saveFileDialog.ShowDialog() == DialogResult.OK)
       {
         this._zipLocation = saveFileDialog.FileName;
         this._isImage = true;
         // The dump runs off the UI thread so the log box keeps updating. The thread is foreground
         // by default, so the process stays alive until the dump finishes even after the form
         // closes.
-        new Thread(new ThreadStart(this.CreateDump)).Start();
+        new Thread(this.CreateDump).Start();
       }
       else
       {
@@ -80,19 +79,16 @@ namespace ExPVR.Diagnostics
 
     private void DiagnosticsForm_Load(object sender, EventArgs e)
     {
-      Logger.LogUpdated += (EventHandler)Logger_LogUpdated;
+      Logger.LogUpdated += Logger_LogUpdated;
       Logger.LogLevel = (LogLevels)255;
-      bool flag = this._location == null;
-      if (flag)
+      if (this._location == null)
       {
         // Holding Shift while the tool starts opens an image file instead of showing the drive
         // list.
-        bool flag2 = Control.ModifierKeys == Keys.Shift;
-        if (flag2)
+        if (Control.ModifierKeys == Keys.Shift)
         {
           OpenFileDialog openFileDialog = new OpenFileDialog();
-          bool flag3 = openFileDialog.ShowDialog() == DialogResult.OK;
-          if (flag3)
+          if (openFileDialog.ShowDialog() == DialogResult.OK)
           {
             this.Start(openFileDialog.FileName);
           }
@@ -104,8 +100,7 @@ namespace ExPVR.Diagnostics
         else
         {
           DriveListForm driveListForm = new DriveListForm(true);
-          bool flag4 = driveListForm.ShowDialog() == DialogResult.OK;
-          if (flag4)
+          if (driveListForm.ShowDialog() == DialogResult.OK)
           {
             this.Start(driveListForm.DrivePath);
           }
@@ -128,8 +123,7 @@ namespace ExPVR.Diagnostics
       // shows nothing.
       if (this.txtLog.IsDisposed)
         return;
-      bool invokeRequired = this.txtLog.InvokeRequired;
-      if (invokeRequired)
+      if (this.txtLog.InvokeRequired)
       {
         // Log events can be raised from the dump thread, so the handler re-invokes itself on the
         // UI thread before touching the text box.
@@ -143,7 +137,7 @@ namespace ExPVR.Diagnostics
       {
         this.txtLog.AppendText(string.Format("{0}\r\n\r\n", sender));
         // WM_VSCROLL with SB_BOTTOM scrolls the log to its newest entry after each append.
-        DiagnosticsForm.SendMessage(this.txtLog.Handle, 277, (IntPtr)7, IntPtr.Zero);
+        SendMessage(this.txtLog.Handle, WM_VSCROLL, (IntPtr)SB_BOTTOM, IntPtr.Zero);
       }
     }
 
@@ -151,19 +145,19 @@ namespace ExPVR.Diagnostics
     {
       // This is a random temporary staging folder. Everything is written here, zipped at the end,
       // and then the folder is deleted.
-      string text = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-      Directory.CreateDirectory(text);
+      string stagingFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+      Directory.CreateDirectory(stagingFolder);
       Fat32FileSystem fat32FileSystem;
       if (!this._isImage)
       {
-        Logger.AddLogItem("Copying master boot record.", "DiagnosticsForm", (LogLevels)4, null);
+        Logger.AddLogItem("Copying master boot record.", "DiagnosticsForm", LogLevels.Info);
         // The buffer is 63 sectors × 512 bytes = 32256 bytes, which matches the 63-sector offset
         // passed to the file system below.
-        byte[] array = new byte[32256];
-        this._diskStream.Read(array, 0, 32256);
-        using (FileStream fileStream = File.OpenWrite(Path.Combine(text, "MBR.bin")))
+        byte[] mbr = new byte[32256];
+        this._diskStream.Read(mbr, 0, 32256);
+        using (FileStream fileStream = File.OpenWrite(Path.Combine(stagingFolder, "MBR.bin")))
         {
-          fileStream.Write(array, 0, array.Length);
+          fileStream.Write(mbr, 0, mbr.Length);
         }
         fat32FileSystem = new Fat32FileSystem(this._diskStream, 63uL);
       }
@@ -171,177 +165,165 @@ namespace ExPVR.Diagnostics
       {
         fat32FileSystem = new Fat32FileSystem(this._diskStream, 0uL);
       }
-      Fat32DirectoryInfo fat32DirectoryInfo = new Fat32DirectoryInfo(fat32FileSystem, "\\");
+      Fat32DirectoryInfo rootDirectory = new Fat32DirectoryInfo(fat32FileSystem, "\\");
       // Each section has its own try block, so a failure in one is logged and the later sections
       // still run.
       try
       {
-        Logger.AddLogItem("Copying root directory.", "DiagnosticsForm", (LogLevels)4, null);
-        foreach (Fat32FileInfo fat32FileInfo in fat32DirectoryInfo.GetFiles())
+        Logger.AddLogItem("Copying root directory.", "DiagnosticsForm", LogLevels.Info);
+        foreach (Fat32FileInfo file in rootDirectory.GetFiles())
         {
-          Logger.AddLogItem(string.Format("\tFound: {0}.", fat32FileInfo.FullName), "DiagnosticsForm", (LogLevels)4, null);
+          Logger.AddLogItem(string.Format("\tFound: {0}.", file.FullName), "DiagnosticsForm", LogLevels.Info);
           // XSI1.DB is left out of the archive, but it is still listed in the log.
-          bool flag = fat32FileInfo.Name != "XSI1.DB";
-          if (flag)
+          if (file.Name != "XSI1.DB")
           {
-            Fat32File.Copy(fat32FileSystem, fat32FileInfo.FullName, Path.Combine(text, fat32FileInfo.Name), true, null, false);
+            Fat32File.Copy(fat32FileSystem, file.FullName, Path.Combine(stagingFolder, file.Name), true);
           }
         }
       }
       catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying the root directory.", "DiagnosticsForm", (LogLevels)1, ex);
+        Logger.AddLogItem("An error occured while copying the root directory.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       try
       {
-        Logger.AddLogItem("Copying FSN_DATA.", "DiagnosticsForm", (LogLevels)4, null);
-        bool flag2 = Fat32Directory.Exists(fat32FileSystem, "\\FSN_DATA");
-        if (flag2)
+        Logger.AddLogItem("Copying FSN_DATA.", "DiagnosticsForm", LogLevels.Info);
+        if (Fat32Directory.Exists(fat32FileSystem, "\\FSN_DATA"))
         {
-          Directory.CreateDirectory(Path.Combine(text, "FSN_DATA"));
-          Fat32DirectoryInfo fat32DirectoryInfo2 = new Fat32DirectoryInfo(fat32FileSystem, "\\FSN_DATA");
-          foreach (Fat32FileInfo fat32FileInfo2 in fat32DirectoryInfo2.GetFiles())
+          Directory.CreateDirectory(Path.Combine(stagingFolder, "FSN_DATA"));
+          Fat32DirectoryInfo fsnDataDirectory = new Fat32DirectoryInfo(fat32FileSystem, "\\FSN_DATA");
+          foreach (Fat32FileInfo file in fsnDataDirectory.GetFiles())
           {
-            Logger.AddLogItem(string.Format("\tFound: {0}.", fat32FileInfo2.FullName), "DiagnosticsForm", (LogLevels)4, null);
+            Logger.AddLogItem(string.Format("\tFound: {0}.", file.FullName), "DiagnosticsForm", LogLevels.Info);
             // FAR.DB is left out of the archive, but it is still listed in the log.
-            bool flag3 = fat32FileInfo2.Name != "FAR.DB";
-            if (flag3)
+            if (file.Name != "FAR.DB")
             {
-              Fat32File.Copy(fat32FileSystem, fat32FileInfo2.FullName, Path.Combine(text, "FSN_DATA", fat32FileInfo2.Name), true, null, false);
+              Fat32File.Copy(fat32FileSystem, file.FullName, Path.Combine(stagingFolder, "FSN_DATA", file.Name), true);
             }
           }
         }
       }
-      catch (Exception ex2)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying FSN_DATA.", "DiagnosticsForm", (LogLevels)1, ex2);
+        Logger.AddLogItem("An error occured while copying FSN_DATA.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       try
       {
-        Logger.AddLogItem("Copying recording meta data.", "DiagnosticsForm", (LogLevels)4, null);
-        bool flag4 = false;
-        foreach (Fat32DirectoryInfo fat32DirectoryInfo3 in fat32DirectoryInfo.GetDirectories())
+        Logger.AddLogItem("Copying recording meta data.", "DiagnosticsForm", LogLevels.Info);
+        bool misalignedFound = false;
+        foreach (Fat32DirectoryInfo recordingDirectory in rootDirectory.GetDirectories())
         {
-          bool flag5 = fat32DirectoryInfo3.Name != "FSN_DATA";
-          if (flag5)
+          if (recordingDirectory.Name != "FSN_DATA")
           {
             // The entry file is named "<directory>_<LBA>.ent" and holds the first 32768 bytes read
             // from the directory's start cluster.
-            using (FileStream entryStream = File.Create(Path.Combine(text, string.Format("{1}_{0}.ent", fat32FileSystem.GetLBA(fat32DirectoryInfo3.StartClusterId, false, 0uL), fat32DirectoryInfo3.Name))))
+            using (FileStream entryStream = File.Create(Path.Combine(stagingFolder, string.Format("{1}_{0}.ent", fat32FileSystem.GetLBA(recordingDirectory.StartClusterId), recordingDirectory.Name))))
             {
-              byte[] array2 = new byte[32768];
-              fat32FileSystem.GetClusters(array2, 0, 1, fat32DirectoryInfo3.StartClusterId, false, 0uL);
-              entryStream.Write(array2, 0, 32768);
+              byte[] entryData = new byte[32768];
+              fat32FileSystem.GetClusters(entryData, 0, 1, recordingDirectory.StartClusterId);
+              entryStream.Write(entryData, 0, 32768);
             }
-            Directory.CreateDirectory(Path.Combine(text, fat32DirectoryInfo3.Name));
-            foreach (Fat32FileInfo fat32FileInfo3 in fat32DirectoryInfo3.GetFiles())
+            Directory.CreateDirectory(Path.Combine(stagingFolder, recordingDirectory.Name));
+            foreach (Fat32FileInfo file in recordingDirectory.GetFiles())
             {
               // Video and .STR files are not copied. Only their first extent is checked against
               // the cluster-derived LBA.
-              bool flag6 = !fat32FileInfo3.IsVideo && fat32FileInfo3.Extension != "STR";
-              if (flag6)
+              if (!file.IsVideo && file.Extension != "STR")
               {
                 try
                 {
-                  Fat32File.Copy(fat32FileSystem, fat32FileInfo3.FullName, Path.Combine(text, fat32DirectoryInfo3.Name, fat32FileInfo3.Name), true, null, false);
+                  Fat32File.Copy(fat32FileSystem, file.FullName, Path.Combine(stagingFolder, recordingDirectory.Name, file.Name), true);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                  Logger.AddLogItem(string.Format("An error occured while copying {0}.", fat32FileInfo3.FullName), "DiagnosticsForm", (LogLevels)1, ex3);
+                  Logger.AddLogItem(string.Format("An error occured while copying {0}.", file.FullName), "DiagnosticsForm", LogLevels.Error, ex);
                 }
-                Logger.AddLogItem(string.Format("\tFound: {0}, start cluster: {1}, attributes: {2}, LBA: {3}.", new object[]
-                {
-                  fat32FileInfo3.FullName,
-                  fat32FileInfo3.StartClusterId,
-                  fat32FileInfo3.Attributes,
-                  fat32FileSystem.GetLBA(fat32FileInfo3.StartClusterId, fat32FileInfo3.IsVideo, 0uL)
-                }), "DiagnosticsForm", (LogLevels)4, null);
+                Logger.AddLogItem(string.Format("\tFound: {0}, start cluster: {1}, attributes: {2}, LBA: {3}.",
+                  file.FullName,
+                  file.StartClusterId,
+                  file.Attributes,
+                  fat32FileSystem.GetLBA(file.StartClusterId, file.IsVideo)), "DiagnosticsForm", LogLevels.Info);
               }
               else
               {
-                List<ExtentRecord> extents = fat32FileSystem.GetExtents(fat32FileInfo3.FullName);
+                List<ExtentRecord> extents = fat32FileSystem.GetExtents(file.FullName);
                 // If the computed LBA equals the byte-swapped extent sector, the extents were read
                 // in the wrong byte order. The file system is switched to little-endian and the
                 // extents are read again. The switch stays in effect for every later file.
-                bool flag7 = !this._isLittleEndian && fat32FileSystem.GetLBA(fat32FileInfo3.StartClusterId, fat32FileInfo3.IsVideo, 0uL) == EndianSwap.SwapByteOrder(extents[0].HardDriveSector);
-                if (flag7)
+                if (!this._isLittleEndian && fat32FileSystem.GetLBA(file.StartClusterId, file.IsVideo) == EndianSwap.SwapByteOrder(extents[0].HardDriveSector))
                 {
                   fat32FileSystem.isLittleEndian = true;
-                  extents = fat32FileSystem.GetExtents(fat32FileInfo3.FullName);
+                  extents = fat32FileSystem.GetExtents(file.FullName);
                 }
-                Logger.AddLogItem(string.Format("\tFound Video: {0}, start cluster: {1}, attributes: {2}, LBA: 0x{3:X}, ExLBA: 0x{4:X}.", new object[]
-                {
-                  fat32FileInfo3.FullName,
-                  fat32FileInfo3.StartClusterId,
-                  fat32FileInfo3.Attributes,
-                  fat32FileSystem.GetLBA(fat32FileInfo3.StartClusterId, fat32FileInfo3.IsVideo, 0uL),
-                  extents[0].HardDriveSector
-                }), "DiagnosticsForm", (LogLevels)4, null);
+                Logger.AddLogItem(string.Format("\tFound Video: {0}, start cluster: {1}, attributes: {2}, LBA: 0x{3:X}, ExLBA: 0x{4:X}.",
+                  file.FullName,
+                  file.StartClusterId,
+                  file.Attributes,
+                  fat32FileSystem.GetLBA(file.StartClusterId, file.IsVideo),
+                  extents[0].HardDriveSector), "DiagnosticsForm", LogLevels.Info);
                 // A recording counts as misaligned when its first extent sector differs from the
                 // LBA computed from its start cluster.
-                bool flag8 = (long)extents[0].HardDriveSector != fat32FileSystem.GetLBA(fat32FileInfo3.StartClusterId, fat32FileInfo3.IsVideo, 0uL);
-                if (flag8)
+                if (extents[0].HardDriveSector != fat32FileSystem.GetLBA(file.StartClusterId, file.IsVideo))
                 {
-                  flag4 = true;
+                  misalignedFound = true;
                   // The offset is the LBA minus the extent sector. For example, an LBA of 1000 and
                   // an extent sector of 992 gives 8. A negative result means the extent lies after
                   // the LBA.
-                  Logger.AddLogItem(string.Format("\t\tRecording mis-aligned by {0} sectors", fat32FileSystem.GetLBA(fat32FileInfo3.StartClusterId, fat32FileInfo3.IsVideo, 0uL) - (long)((ulong)extents[0].HardDriveSector)), "DiagnosticsForm", (LogLevels)2, null);
+                  Logger.AddLogItem(string.Format("\t\tRecording mis-aligned by {0} sectors", fat32FileSystem.GetLBA(file.StartClusterId, file.IsVideo) - extents[0].HardDriveSector), "DiagnosticsForm", LogLevels.Warning);
                 }
               }
             }
           }
         }
-        bool flag9 = flag4;
-        if (flag9)
+        if (misalignedFound)
         {
           MessageBox.Show("WARNING: One or more potentialy miss-aligned recordings where found! If this drive was copied with ExPVR or similar, please contact support before trying to use this drive in your PVR.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
         else
         {
-          Logger.AddLogItem("No miss-aligned recordings found!", "DiagnosticsForm", (LogLevels)4, null);
+          Logger.AddLogItem("No miss-aligned recordings found!", "DiagnosticsForm", LogLevels.Info);
         }
       }
-      catch (Exception ex4)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying the meta data.", "DiagnosticsForm", (LogLevels)1, ex4);
+        Logger.AddLogItem("An error occured while copying the meta data.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       try
       {
-        Logger.AddLogItem("Dumping reserved sectors.", "DiagnosticsForm", (LogLevels)4, null);
+        Logger.AddLogItem("Dumping reserved sectors.", "DiagnosticsForm", LogLevels.Info);
         // The size is the reserved sector count × 512 bytes, so 32 reserved sectors give 16384
         // bytes. These sectors start at sector 0 of the file system.
-        byte[] array3 = new byte[(ulong)fat32FileSystem.BootSector.BPB_RsvdSecCnt * 512uL];
-        fat32FileSystem.GetSectors(array3, 0, (int)fat32FileSystem.BootSector.BPB_RsvdSecCnt, 0u);
-        File.WriteAllBytes(Path.Combine(text, "Resvd.bin"), array3);
+        byte[] reserved = new byte[fat32FileSystem.BootSector.BPB_RsvdSecCnt * 512uL];
+        fat32FileSystem.GetSectors(reserved, 0, fat32FileSystem.BootSector.BPB_RsvdSecCnt, 0u);
+        File.WriteAllBytes(Path.Combine(stagingFolder, "Resvd.bin"), reserved);
       }
-      catch (Exception ex5)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying the reserved sectors.", "DiagnosticsForm", (LogLevels)1, ex5);
+        Logger.AddLogItem("An error occured while copying the reserved sectors.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       try
       {
-        Logger.AddLogItem("Dumping File FAT.", "DiagnosticsForm", (LogLevels)4, null);
+        Logger.AddLogItem("Dumping File FAT.", "DiagnosticsForm", LogLevels.Info);
         // FatSize and FatLBA are both counted in 512-byte sectors. The casts to int and uint
         // assume both values fit.
-        byte[] array4 = new byte[fat32FileSystem.FatSize * 512uL];
-        fat32FileSystem.GetSectors(array4, 0, (int)fat32FileSystem.FatSize, (uint)fat32FileSystem.FatLBA);
-        File.WriteAllBytes(Path.Combine(text, "FAT.bin"), array4);
+        byte[] fat = new byte[fat32FileSystem.FatSize * 512uL];
+        fat32FileSystem.GetSectors(fat, 0, (int)fat32FileSystem.FatSize, (uint)fat32FileSystem.FatLBA);
+        File.WriteAllBytes(Path.Combine(stagingFolder, "FAT.bin"), fat);
       }
-      catch (Exception ex6)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying the file FAT.", "DiagnosticsForm", (LogLevels)1, ex6);
+        Logger.AddLogItem("An error occured while copying the file FAT.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       try
       {
-        Logger.AddLogItem("Dumping Video FAT.", "DiagnosticsForm", (LogLevels)4, null);
-        byte[] array5 = new byte[fat32FileSystem.VideoFatSize * 512uL];
-        fat32FileSystem.GetSectors(array5, 0, (int)fat32FileSystem.VideoFatSize, (uint)fat32FileSystem.VideoFatLBA);
-        File.WriteAllBytes(Path.Combine(text, "VFAT.bin"), array5);
+        Logger.AddLogItem("Dumping Video FAT.", "DiagnosticsForm", LogLevels.Info);
+        byte[] videoFat = new byte[fat32FileSystem.VideoFatSize * 512uL];
+        fat32FileSystem.GetSectors(videoFat, 0, (int)fat32FileSystem.VideoFatSize, (uint)fat32FileSystem.VideoFatLBA);
+        File.WriteAllBytes(Path.Combine(stagingFolder, "VFAT.bin"), videoFat);
       }
-      catch (Exception ex7)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while copying the file FAT.", "DiagnosticsForm", (LogLevels)1, ex7);
+        Logger.AddLogItem("An error occured while copying the file FAT.", "DiagnosticsForm", LogLevels.Error, ex);
       }
       // The drive or image is not read again, so it is released before the archive is written.
       this._diskStream.Close();
@@ -350,22 +332,22 @@ namespace ExPVR.Diagnostics
       {
         // The log is saved before zipping so that it goes into the archive. Entries added after
         // this point are not included.
-        File.WriteAllText(Path.Combine(text, "log.txt"), Logger.GetLogText(true));
-        Logger.AddLogItem("Compressing Archive (this may take some time).", "DiagnosticsForm", (LogLevels)4, null);
+        File.WriteAllText(Path.Combine(stagingFolder, "log.txt"), Logger.GetLogText(true));
+        Logger.AddLogItem("Compressing Archive (this may take some time).", "DiagnosticsForm", LogLevels.Info);
         FastZip fastZip = new FastZip();
         // Recursion is on and the file filter is empty, so every file and subfolder in the staging
         // folder goes into the zip.
-        fastZip.CreateZip(this._zipLocation, text, true, "");
+        fastZip.CreateZip(this._zipLocation, stagingFolder, true, "");
       }
-      catch (Exception ex8)
+      catch (Exception ex)
       {
-        Logger.AddLogItem("An error occured while saving the archive.", "DiagnosticsForm", (LogLevels)1, ex8);
-        MessageBox.Show(string.Format("The diagnostics dump could not be saved to '{0}': {1}", this._zipLocation, ex8.Message), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        Logger.AddLogItem("An error occured while saving the archive.", "DiagnosticsForm", LogLevels.Error, ex);
+        MessageBox.Show(string.Format("The diagnostics dump could not be saved to '{0}': {1}", this._zipLocation, ex.Message), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         return;
       }
       finally
       {
-        Directory.Delete(text, true);
+        Directory.Delete(stagingFolder, true);
       }
       MessageBox.Show(string.Format("Diagnostics dump saved to '{0}'.", this._zipLocation));
     }
@@ -373,9 +355,8 @@ namespace ExPVR.Diagnostics
     protected override void Dispose(bool disposing)
     {
       // The log outlives the form, so the form stops listening before its text box goes.
-      Logger.LogUpdated -= (EventHandler)Logger_LogUpdated;
-      bool flag = disposing && this.components != null;
-      if (flag)
+      Logger.LogUpdated -= Logger_LogUpdated;
+      if (disposing && this.components != null)
       {
         this.components.Dispose();
       }
