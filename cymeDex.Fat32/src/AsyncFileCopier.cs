@@ -99,7 +99,7 @@ namespace cymeDex.Fat32
                 {
                     // A missing source is only logged, so one bad path does not abort resolving
                     // the rest.
-                    Logger.AddLogItem("Exception occured while adding file", "Async Copy", LogLevels.Warning, (Exception)ex);
+                    Logger.AddLogItem("Exception occured while adding file", "Async Copy", LogLevels.Warning, ex);
                 }
                 catch (Exception ex)
                 {

@@ -99,7 +99,7 @@ namespace cymeDex.Fat32
                     //then translate it to zero
                     //use it, because chances are the file is still being downloaded
                     //and as we play it, the file grows, so we need to read the new data from the new start
-                    this.offset = this.extents[0].HardDriveSector - (long)this.fileSystem.GetLBA(this.fat32FileInfo.StartClusterId, true, 0);
+                    this.offset = this.extents[0].HardDriveSector - this.fileSystem.GetLBA(this.fat32FileInfo.StartClusterId, true, 0);
                     if (this.offset != 0)
                         Logger.AddLogItem(
                             String.Format("Video {0} starts at {1}; translating",
@@ -646,9 +646,9 @@ namespace cymeDex.Fat32
             foreach (long[] offsetPair in vfileOffsets)
             {
                 deleteClusters.AddRange(this.clusterChain.Where(x =>
-                    (x >= this.fileSystem.GetClusterFromLBA(this.extents.Where(y => (long)y.FileSector <= offsetPair[0]).
+                    (x >= this.fileSystem.GetClusterFromLBA(this.extents.Where(y => y.FileSector <= offsetPair[0]).
                         OrderBy(y=>y.FileSector).LastOrDefault().HardDriveSector)) &&
-                    (x <= this.fileSystem.GetClusterFromLBA(this.extents.Where(y => (long)y.FileSector <= offsetPair[1]).
+                    (x <= this.fileSystem.GetClusterFromLBA(this.extents.Where(y => y.FileSector <= offsetPair[1]).
                         OrderBy(y=>y.FileSector).LastOrDefault().HardDriveSector))));
             }
 

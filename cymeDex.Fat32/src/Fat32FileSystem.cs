@@ -108,7 +108,7 @@ namespace cymeDex.Fat32
                 ulong fatEntryCount = FatSize * sectorSize / 4;
                 for (i = 0; fatEntry.isBad && i + 2 < fatEntryCount; i++)
                 {
-                    fatEntry = GetFAT((i + 2));
+                    fatEntry = GetFAT(i + 2);
                 }
                 if (fatEntry.isBad)
                 {
@@ -134,7 +134,7 @@ namespace cymeDex.Fat32
                 }
                 // An override is chosen only when both the data start LBA and the total sector
                 // count match. It replaces the computed start outright.
-                var ovr = ConfigLoader.VideoLocOverrides.FirstOrDefault(new Func<VLocationOverride, bool>(this.IsMatchingOverride));
+                var ovr = ConfigLoader.VideoLocOverrides.FirstOrDefault(IsMatchingOverride);
                 if (ovr != null)
                 {
                     VideoClusterBeginLBA = ovr.OverrideVideoStartCluster;
@@ -280,7 +280,7 @@ namespace cymeDex.Fat32
                     RawDiskStream rds = (RawDiskStream)BaseStream;
                     // FastWrite takes an absolute LBA, so the partition start is added here just
                     // as setPosition adds it on the other path.
-                    rds.FastWrite(buffer, index, (int)(((length * BootSector.BPB_SecPerClus)) * sectorSize * (isVideo ? 47 : 1)), (ulong)GetLBA(cluster, isVideo) + PartitionStartLBA);
+                    rds.FastWrite(buffer, index, (int)(length * BootSector.BPB_SecPerClus * sectorSize * (isVideo ? 47 : 1)), (ulong)GetLBA(cluster, isVideo) + PartitionStartLBA);
                 }
                 else
                 {
@@ -333,7 +333,7 @@ namespace cymeDex.Fat32
                 entry = new DirectoryEntry();
                 entry.DIR_Name = @"\";
                 entry.DIR_FileSize = 0;
-                entry.DIR_Attr = 16;
+                entry.DIR_Attr = (byte)FileAttributes.Directory;
                 // The root cluster is split across the high and low 16-bit cluster fields, the
                 // same way real entries store it.
                 entry.DIR_FstClusHI = (ushort)((RootDirCluster & 0xFFFF0000) >> 16);
@@ -388,17 +388,16 @@ namespace cymeDex.Fat32
                     entry.VFileEndOffset = 0;
                     break;
                 }
-                entry = currEntry.FirstOrDefault(x => (x.DIR_Name == _entry.ToUpper()) && (x.DIR_Attr & 16) == 16);
-                var zentry = entry;
-                if (zentry == null)
+                entry = currEntry.FirstOrDefault(x => (x.DIR_Name == _entry.ToUpper()) && (x.DIR_Attr & (byte)FileAttributes.Directory) == (byte)FileAttributes.Directory);
+                if (entry == null)
                 { return null; }
-                if ((zentry.DIR_Attr & 16) == 16)
+                if ((entry.DIR_Attr & (byte)FileAttributes.Directory) == (byte)FileAttributes.Directory)
                 {
-                    currEntry = GetDirectoryEntries(((uint)zentry.DIR_FstClusHI << 16) | zentry.DIR_FstClusLO);
+                    currEntry = GetDirectoryEntries(((uint)entry.DIR_FstClusHI << 16) | entry.DIR_FstClusLO);
                 }
                 else
                 {
-                    throw new IOException($"Tried to treat file {zentry.DIR_Name} in Path {path} as directory.");
+                    throw new IOException($"Tried to treat file {entry.DIR_Name} in Path {path} as directory.");
                 }
                 i++;
             }
@@ -608,9 +607,9 @@ namespace cymeDex.Fat32
             dir.DIR_WrtDate = reader.ReadUInt16();
             dir.DIR_FstClusLO = reader.ReadUInt16();
             dir.DIR_FileSize = reader.ReadUInt32();
-            // On ERTFS, attribute bit 64 marks a large file whose size continues in the creation
-            // date field, scaled by 4294967295.
-            if ((dir.DIR_Attr & 64) == 64 && IsERTFS)
+            // On ERTFS, the Device attribute marks a large file whose size continues in the
+            // creation date field, scaled by 4294967295.
+            if ((dir.DIR_Attr & (byte)FileAttributes.Device) == (byte)FileAttributes.Device && IsERTFS)
             {
                 dir.DIR_FileSize += dir.DIR_CrtDate * 4294967295UL;
             }
@@ -879,7 +878,7 @@ namespace cymeDex.Fat32
                         bw.Write((uint)GetLBA(currCluster, true));
                         currCluster += (uint)((item[1] - item[0]) / 512 / 64 / 47);
                     }
-                    bw.Write(vFileOffsets.Select(new Func<long[], uint>((i) => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u)).Last());
+                    bw.Write(vFileOffsets.Select(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u).Last());
                     // The closing pair gives the rounded-up end sector and the cluster after the
                     // last one.
                     bw.Write((uint)GetLBA(currCluster + 1, true));
@@ -903,7 +902,7 @@ namespace cymeDex.Fat32
             Logger.AddLogItem($"Generating extents file: {targetExtentFilePath}", "Fat32.DataEdit", LogLevels.Info, null);
             // Ranges are sorted by start, with nulls first, so First and Last below return the
             // lowest and highest ranges.
-            vFileOffsets.Sort(new Comparison<long[]>((i, j) => i != null ? (j != null ? i[0].CompareTo(j[0]) : 1) : -1));
+            vFileOffsets.Sort((i, j) => i != null ? (j != null ? i[0].CompareTo(j[0]) : 1) : -1);
             using (Fat32FileStream extentWriter = new Fat32FileStream(this, targetExtentFilePath, FileMode.Create, FileAccess.ReadWrite))
             {
                 using (BinaryWriterEndian bw = new BinaryWriterEndian(extentWriter, isLittleEndian))
@@ -912,9 +911,9 @@ namespace cymeDex.Fat32
                     uint sectorsStoredSoFar = 0;
                     // The first file sector is rounded down to a 64 * 47-sector boundary. For
                     // example, byte 10,000,000 is sector 19,531, which rounds down to 18,048.
-                    long currFirstSector = vFileOffsets.Select(new Func<long[], long>((i) => (i[0] / 512 / 64 / 47) * 64 * 47)).First();
+                    long currFirstSector = vFileOffsets.Select(i => (i[0] / 512 / 64 / 47) * 64 * 47).First();
                     bw.Write((uint)(currFirstSector + ErtfsOffset));
-                    bw.Write((uint)((long)GetLBA(currCluster, true) + ErtfsOffset));
+                    bw.Write((uint)(GetLBA(currCluster, true) + ErtfsOffset));
                     Logger.AddLogItem($"Extent - fileSector {currFirstSector}, LBA {(uint)(GetLBA(currCluster, true)) + currFirstSector}", "Fat32.DataEdit", LogLevels.Debug, null);
 
                     while (true)
@@ -938,10 +937,10 @@ namespace cymeDex.Fat32
                         long[] curCluster = vFileOffsets.FirstOrDefault(i => currFirstSector >= i[0] / 512 && currFirstSector <= i[1] / 512);
                         if (curCluster == null)
                         {
-                            currFirstSector += vFileOffsets.Select(new Func<long[], long>((i) => (i[0] / 512 / 47 / 64) * 47 * 64)).First(_i => _i > currFirstSector)
-                                - vFileOffsets.Select(new Func<long[], long>((i) => (long)Math.Ceiling(i[1] / 512d / 47d / 64d) * 47 * 64)).LastOrDefault(_i => _i <= currFirstSector);
+                            currFirstSector += vFileOffsets.Select(i => (i[0] / 512 / 47 / 64) * 47 * 64).First(_i => _i > currFirstSector)
+                                - vFileOffsets.Select(i => (long)Math.Ceiling(i[1] / 512d / 47d / 64d) * 47 * 64).LastOrDefault(_i => _i <= currFirstSector);
                             bw.Write((uint)(currFirstSector + ErtfsOffset));
-                            bw.Write((uint)((long)GetLBA(currCluster, true) + ErtfsOffset));
+                            bw.Write((uint)(GetLBA(currCluster, true) + ErtfsOffset));
                             Logger.AddLogItem($"Extent - fileSector {currFirstSector + ErtfsOffset}, LBA {GetLBA(currCluster, true)}" + ErtfsOffset, "Fat32.DataEdit", LogLevels.Debug, null);
                         }
                         // A next cluster that is not the adjacent one means the data continues
@@ -950,8 +949,8 @@ namespace cymeDex.Fat32
                         {
                             //fragmented file segment
                             bw.Write((uint)(currFirstSector + (SectorsPerCluster * 47) + ErtfsOffset));
-                            bw.Write((uint)((long)GetLBA(entry.nextCluster, true) + ErtfsOffset));
-                            Logger.AddLogItem($"Extent - fileSector {currFirstSector + (SectorsPerCluster * 47) + ErtfsOffset}, LBA {(long)GetLBA(entry.nextCluster, true) + ErtfsOffset}", "Fat32.DataEdit", LogLevels.Debug, null);
+                            bw.Write((uint)(GetLBA(entry.nextCluster, true) + ErtfsOffset));
+                            Logger.AddLogItem($"Extent - fileSector {currFirstSector + (SectorsPerCluster * 47) + ErtfsOffset}, LBA {GetLBA(entry.nextCluster, true) + ErtfsOffset}", "Fat32.DataEdit", LogLevels.Debug, null);
                         }
                         currCluster = entry.nextCluster;
                         // Each step advances one video cluster, which is SectorsPerCluster * 47
@@ -959,9 +958,9 @@ namespace cymeDex.Fat32
                         sectorsStoredSoFar += SectorsPerCluster * 47;
                         currFirstSector += SectorsPerCluster * 47;
                     }
-                    bw.Write(vFileOffsets.Select(new Func<long[], uint>(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u)).Last() + (uint)ErtfsOffset);
-                    bw.Write((uint)((long)GetLBA(currCluster + 1, true) + ErtfsOffset));
-                    Logger.AddLogItem($"Extent - fileSector {vFileOffsets.Select(new Func<long[], uint>(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u)).Last() + ErtfsOffset}, LBA {(long)GetLBA(currCluster + 1, true) + ErtfsOffset}", "Fat32.DataEdit", LogLevels.Debug, null);
+                    bw.Write(vFileOffsets.Select(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u).Last() + (uint)ErtfsOffset);
+                    bw.Write((uint)(GetLBA(currCluster + 1, true) + ErtfsOffset));
+                    Logger.AddLogItem($"Extent - fileSector {vFileOffsets.Select(i => (uint)Math.Ceiling(i[1] / 512d / 64d / 47d) * 64u * 47u).Last() + ErtfsOffset}, LBA {GetLBA(currCluster + 1, true) + ErtfsOffset}", "Fat32.DataEdit", LogLevels.Debug, null);
                 }
             }
         }
@@ -1062,7 +1061,7 @@ namespace cymeDex.Fat32
                 }
                 else
                 {
-                    lba = (ulong)videoClusterBeginLBA + (ulong)((cluster - 2) * (SectorsPerCluster * 47));
+                    lba = videoClusterBeginLBA + ((cluster - 2) * (SectorsPerCluster * 47));
                 }
             }
             else

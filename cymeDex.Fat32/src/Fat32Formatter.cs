@@ -139,7 +139,7 @@ namespace cymeDex.Fat32
 			tmpboot.BPB_BytsPerSec = 512; //Must be one of (512,1024,2048,4096)
 			tmpboot.BPB_SecPerClus = 64; //Legal values: 1,2,4,8,16,32,64,128
 			tmpboot.BPB_RsvdSecCnt = 32; //Number of  reserved sectors. This field can not be 0! For FAT32 volumes, this field is usually 32 in variables.
-			tmpboot.BPB_NumFATs = (byte)2; //Number of FAT data structures on the volume.
+			tmpboot.BPB_NumFATs = 2; //Number of FAT data structures on the volume.
 			tmpboot.BPB_RootEntCnt = 0; //For FAT32 volumes, this field must be set to 0.
 			tmpboot.BPB_TotSec16 = 0; //For FAT32 volumes, this field must be 0. If it is 0, then BPB_TotSec32 must be non-zero.
 			tmpboot.BPB_Media = 0xF8; // Media descriptor type. F8 for fixed disk.
@@ -165,7 +165,7 @@ namespace cymeDex.Fat32
 			tmpboot.BPB_ExtFlags = 0; //Bit 7 	0 means the FAT is mirrored at runtime into all FATs
 			tmpboot.BPB_FSVer = 0; //High byte is major revision number. Low byte is minor revision number. Only 0:0 is defined.
 			//end variables
-			var badSectCount = (uint)0;
+			uint badSectCount = 0;
 			uint badClusCount = 0;
 			// First sector after both FATs. In the recorder layout, the bad-cluster and extent
 			// area begins here.
@@ -178,8 +178,8 @@ namespace cymeDex.Fat32
 
 				if (tmpboot.BPB_TotSec32 < 2929687500) {
 					fatRatio = 0.02m;
-					// Only the low 31 bits are scaled. Line 340 adds the masked-off part back when
-					// the size is recomputed.
+					// Only the low 31 bits are scaled. The retry below adds the masked-off part back
+					// when the size is recomputed.
 					expectedEnd = (ulong)Math.Round((tmpboot.BPB_TotSec32 & 0x7FFFFFFF) * fatRatio);
 					clusterEnd = (ulong)Math.Ceiling((expectedEnd - (decimal)locationbad) / tmpboot.BPB_SecPerClus) * tmpboot.BPB_SecPerClus + locationbad;
 				} else {
@@ -361,8 +361,7 @@ namespace cymeDex.Fat32
 				// The volume-label entry takes exactly 11 ASCII bytes, padded or cut to fit, so the
 				// attribute byte stays at offset 11.
 				rootDIRwriter.Write(System.Text.Encoding.ASCII.GetBytes(volLabel.PadRight(11).Substring(0, 11)));
-				// Attribute 8 is Attribute.VolumeLabel.
-				rootDIRwriter.Write((byte)8);
+				rootDIRwriter.Write((byte)Attribute.VolumeLabel);
 				rootDIRwriter.Write(new byte[20]);
 				rootDIRwriter.Write((byte)0x0);
 				rootDIRwriter.Write(new byte[31]);

@@ -262,7 +262,7 @@ namespace cymeDex.RawDisk
 		{
 			get
 			{
-				return (long)CurrentSector * SectorSize_ + ms.Position;
+				return CurrentSector * SectorSize_ + ms.Position;
 			}
 			set
 			{
@@ -279,7 +279,7 @@ namespace cymeDex.RawDisk
 			}
 			else
 			{
-				base.Seek((long)CurrentSector * SectorSize_, SeekOrigin.Begin);
+				base.Seek(CurrentSector * SectorSize_, SeekOrigin.Begin);
 				base.Read(data, 0, SectorSize_);
 			}
 			// Clears the FastWrite state, since the buffer now matches the queue or disk.
