@@ -30,8 +30,9 @@ namespace cymeDex.Fat32
 		/// until Refresh runs.
 		/// </summary>
 		protected Fat32FileSystemInfo(Fat32FileSystem fileSystem, string path)
-			{SetFileSystem(fileSystem);
-				sourcePath = path;
+		{
+			SetFileSystem(fileSystem);
+			sourcePath = path;
 		}
 
 		/// <summary>
@@ -47,81 +48,95 @@ namespace cymeDex.Fat32
 		{
 			get { return attributes; }
 			set { attributes = value; }
-			}
+		}
 
 		public DateTime CreationTime
 		{
 			get { return creationTime; }
 			set { creationTime = value; }
-			}
+		}
 
 		public bool Exists
 		{
 			get { return exists; }
-			}
+		}
 
-		internal void SetExists(bool value) {
-			exists = value; }
+		internal void SetExists(bool value)
+		{
+			exists = value;
+		}
 
 		public string Extension
 		{
 			get { return extension; }
-			}
+		}
 
-		internal void SetExtension(string value) {
-			extension = value; }
+		internal void SetExtension(string value)
+		{
+			extension = value;
+		}
 
 		public string FullName
 		{
 			get { return fullName; }
-			}
+		}
 
-		internal void SetFullName(string value) {
-			fullName = value; }
+		internal void SetFullName(string value)
+		{
+			fullName = value;
+		}
 
 		public DateTime LastAccessTime
 		{
 			get { return lastAccessTime; }
 			set { lastAccessTime = value; }
-			}
+		}
 
 		public DateTime LastWriteTime
 		{
 			get { return lastWriteTime; }
 			set { lastWriteTime = value; }
-			}
+		}
 
 		public string Name
 		{
 			get { return name; }
-			}
+		}
 
-		internal void SetName(string value) {
-			name = value; }
+		internal void SetName(string value)
+		{
+			name = value;
+		}
 
 		public uint StartClusterId
 		{
 			get { return startClusterId; }
-			}
+		}
 
-		internal void SetStartClusterId(uint value) {
-			startClusterId = value; }
+		internal void SetStartClusterId(uint value)
+		{
+			startClusterId = value;
+		}
 
 		public Fat32FileSystem FileSystem
 		{
 			get { return fileSystem; }
-			}
+		}
 
-		internal void SetFileSystem(Fat32FileSystem value) {
-			fileSystem = value; }
+		internal void SetFileSystem(Fat32FileSystem value)
+		{
+			fileSystem = value;
+		}
 
 		public DirectoryEntry DirectoryEntry
 		{
 			get { return directoryEntry; }
-			}
+		}
 
-		internal void SetDirectoryEntry(DirectoryEntry value) {
-			directoryEntry = value; }
+		internal void SetDirectoryEntry(DirectoryEntry value)
+		{
+			directoryEntry = value;
+		}
 
 		/// <summary>
 		/// A null source only clears Exists. Every other field keeps whatever value it held before.
