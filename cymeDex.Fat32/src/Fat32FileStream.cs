@@ -33,7 +33,7 @@ namespace cymeDex.Fat32
 
         public Fat32FileStream(Fat32FileSystem fileSystem, string path, FileMode mode, FileAccess access, bool isVideo = false)
         {
-            SetProperty_Path(path);
+            SetPath(path);
             this.fileSystem = fileSystem;
             this.mode = mode;
             this.access = access;
@@ -155,7 +155,7 @@ namespace cymeDex.Fat32
 
             // Set before InitInternal so it keeps lengthSet instead of defaulting it to one
             // cluster.
-            SetProperty_HasLength(true);
+            SetHasLength(true);
             InitInternal(this.fileSystem, this.currentCluster, mode, access, this.fat32FileInfo.IsVideo);
         }
 
@@ -188,7 +188,7 @@ namespace cymeDex.Fat32
             }
         }
 
-        private void SetProperty_HasLength(bool value)
+        private void SetHasLength(bool value)
         {
             this.hasLength = value;
         }
@@ -248,7 +248,7 @@ namespace cymeDex.Fat32
             }
         }
 
-        private void SetProperty_Path(string value)
+        private void SetPath(string value)
         {
             this.path = value;
         }
