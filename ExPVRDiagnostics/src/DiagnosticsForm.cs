@@ -127,11 +127,7 @@ namespace ExPVR.Diagnostics
       {
         // Log events can be raised from the dump thread, so the handler re-invokes itself on the
         // UI thread before touching the text box.
-        this.txtLog.Invoke(new EventHandler(this.Logger_LogUpdated), new object[]
-        {
-          sender,
-          e
-        });
+        this.txtLog.Invoke(new EventHandler(this.Logger_LogUpdated), sender, e);
       }
       else
       {
